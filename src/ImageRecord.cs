@@ -28,10 +28,10 @@ namespace Altenor
                 throw new InvalidDataException("This board is larger than 1 GB.");
             using var reader = new BinaryReader(stream, System.Text.Encoding.UTF8);
             // The header is the length-prefixed string BinaryWriter.Write(string) produces: one
-            // byte 5 for the five ASCII characters, then "altenor/1" or "altenor/2".
-            byte[] header = reader.ReadBytes(6);
-            string format = header.Length == 6 ? System.Text.Encoding.ASCII.GetString(header, 1, 5) : "";
-            if (header.Length != 6 || header[0] != 5 ||
+            // byte 9 for the nine ASCII characters, then "altenor/1" or "altenor/2".
+            byte[] header = reader.ReadBytes(10);
+            string format = header.Length == 10 ? System.Text.Encoding.ASCII.GetString(header, 1, 9) : "";
+            if (header.Length != 10 || header[0] != 9 ||
                 (format != "altenor/1" && format != "altenor/2"))
                 throw new InvalidDataException("This is not a supported .altenor board.");
             // Only "altenor/2" can hold text items, so refusing it here keeps text boards out when
@@ -92,10 +92,10 @@ namespace Altenor
             // One text item switches the whole file to "altenor/2", which adds a kind byte to every
             // item.
             bool text = board.Images.Exists(item => item.Text != null);
-            // 22 is the fixed part: 6 header bytes, three 4-byte floats for the view and a 4-byte
+            // 26 is the fixed part: 10 header bytes, three 4-byte floats for the view and a 4-byte
             // count. Each item adds 20 (four floats and a length) plus its content and one kind
-            // byte under "altenor/2". For example, two 1000-byte images give 22 + 2 × 1020 = 2062.
-            long estimate = 22;
+            // byte under "altenor/2". For example, two 1000-byte images give 26 + 2 × 1020 = 2066.
+            long estimate = 26;
             foreach (var item in board.Images)
             {
                 int content = item.Text == null
