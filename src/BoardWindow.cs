@@ -13,14 +13,22 @@ public sealed class BoardWindow : Window
 
     // Board order is drawing order and save order.
     readonly List<Picture> pictures = [];
+    readonly List<Picture> selection = [];
     readonly Canvas canvas = new();
     readonly SelectionOverlay overlay = new() { IsHitTestVisible = false };
     readonly Grid surface;
     readonly ScaleTransform scale = new();
     readonly TranslateTransform pan = new();
     string? path;
-    bool panning;
+    enum Drag { None, Pan, Move, Resize }
+    Drag drag;
     Point dragStart, panStart;
+    // The selection's bounds, their union and the other items' bounds as the drag started.
+    Box[] startBounds = [];
+    Box group;
+    List<Box> targets = [];
+    int corner;
+    double? guideX, guideY;
 
     double Zoom => scale.ScaleX;
 
@@ -37,8 +45,9 @@ public sealed class BoardWindow : Window
         surface.PreviewMouseLeftButtonDown += OnMouseDown;
         surface.MouseMove += OnMouseMove;
         surface.MouseLeftButtonUp += (_, _) => surface.ReleaseMouseCapture();
-        surface.LostMouseCapture += (_, _) => panning = false;
+        surface.LostMouseCapture += (_, _) => EndDrag();
         surface.MouseWheel += OnMouseWheel;
+        overlay.Draw = DrawOverlay;
         // Opening once the window is shown gives a failure's message box its owner.
         if (path is not null)
             Loaded += (_, _) => Open(path);
@@ -47,6 +56,11 @@ public sealed class BoardWindow : Window
     void ShowError(string message) => MessageBox.Show(this, message, Edition.Name);
 
     Point ToBoard(Point screen) => new((screen.X - pan.X) / Zoom, (screen.Y - pan.Y) / Zoom);
+
+    Rect ToScreen(Box box) => new(box.X * Zoom + pan.X, box.Y * Zoom + pan.Y, box.Width * Zoom, box.Height * Zoom);
+
+    // In the order Geometry.Resize numbers the corners.
+    static Point[] Corners(Rect rect) => [rect.TopLeft, rect.TopRight, rect.BottomRight, rect.BottomLeft];
 
     void SetView(double zoom, double x, double y)
     {
@@ -65,6 +79,14 @@ public sealed class BoardWindow : Window
         pictures.Add(picture);
         canvas.Children.Add(picture.View);
         Sharpen(picture);
+    }
+
+    void Remove(Picture picture)
+    {
+        pictures.Remove(picture);
+        selection.Remove(picture);
+        canvas.Children.Remove(picture.View);
+        overlay.InvalidateVisual();
     }
 
     /// <summary>
@@ -101,6 +123,7 @@ public sealed class BoardWindow : Window
                 : new Picture { Text = item.Text, Bounds = item.Bounds }).ToList();
             // Replacing the board only once all of it has loaded keeps it as it was on failure.
             pictures.Clear();
+            selection.Clear();
             canvas.Children.Clear();
             SetPath(file);
             SetView(board.Zoom, board.PanX, board.PanY);
@@ -136,6 +159,8 @@ public sealed class BoardWindow : Window
 
     void OnKeyDown(object sender, KeyEventArgs e)
     {
+        if (e.Key == Key.Delete)
+            selection.ToList().ForEach(Remove);
         if (Keyboard.Modifiers != ModifierKeys.Control) return;
         if (e.Key == Key.O)
         {
@@ -168,17 +193,101 @@ public sealed class BoardWindow : Window
 
     void OnMouseDown(object sender, MouseButtonEventArgs e)
     {
-        dragStart = e.GetPosition(surface);
+        var at = e.GetPosition(surface);
+        dragStart = at;
         panStart = new(pan.X, pan.Y);
-        panning = surface.CaptureMouse();
+        var hit = pictures.FindLast(p => ToScreen(p.Bounds).Contains(at));
+        corner = selection.Count == 1
+            ? Array.FindIndex(Corners(ToScreen(selection[0].Bounds)), c => (c - at).Length <= 6)
+            : -1;
+        if (corner >= 0)
+            drag = Drag.Resize;
+        else if (hit is null)
+        {
+            selection.Clear();
+            drag = Drag.Pan;
+        }
+        else
+        {
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
+            {
+                if (!selection.Remove(hit)) selection.Add(hit);
+            }
+            else if (!selection.Contains(hit))
+            {
+                selection.Clear();
+                selection.Add(hit);
+            }
+            drag = selection.Contains(hit) ? Drag.Move : Drag.None;
+        }
+
+        startBounds = selection.Select(p => p.Bounds).ToArray();
+        if (startBounds.Length > 0)
+            group = startBounds.Aggregate(Box.Union);
+        targets = pictures.Except(selection).Select(p => p.Bounds).ToList();
+        if (drag != Drag.None)
+            surface.CaptureMouse();
+        overlay.InvalidateVisual();
         e.Handled = true;
     }
 
     void OnMouseMove(object sender, MouseEventArgs e)
     {
-        var delta = e.GetPosition(surface) - dragStart;
-        if (panning)
-            SetView(Zoom, panStart.X + delta.X, panStart.Y + delta.Y);
+        if (!surface.IsMouseCaptured) return;
+        var screen = e.GetPosition(surface) - dragStart;
+        var delta = screen / Zoom;
+        if (drag == Drag.Pan)
+            SetView(Zoom, panStart.X + screen.X, panStart.Y + screen.Y);
+        else if (drag == Drag.Move)
+        {
+            var snap = Geometry.Snap(group, delta.X, delta.Y, targets, Zoom);
+            for (int i = 0; i < selection.Count; i++)
+            {
+                selection[i].Bounds = startBounds[i] with { X = startBounds[i].X + snap.X, Y = startBounds[i].Y + snap.Y };
+                selection[i].UpdateView();
+            }
+            (guideX, guideY) = (snap.GuideX, snap.GuideY);
+        }
+        else if (drag == Drag.Resize)
+        {
+            var picture = selection[0];
+            var original = startBounds[0];
+            var raw = picture.IsText
+                ? ResizeSnapping.TextResize(original, corner, delta.X, delta.Y)
+                : Geometry.Resize(original, corner, delta.X, delta.Y);
+            var result = ResizeSnapping.Apply(original, raw, corner, targets, Zoom, picture.IsText);
+            picture.Bounds = result.Bounds;
+            picture.UpdateView();
+            (guideX, guideY) = (result.GuideX, result.GuideY);
+        }
+        overlay.InvalidateVisual();
+    }
+
+    void EndDrag()
+    {
+        if (drag == Drag.Resize && selection.Count == 1)
+            Sharpen(selection[0]);
+        drag = Drag.None;
+        guideX = guideY = null;
+        overlay.InvalidateVisual();
+    }
+
+    /// <summary>
+    /// Draws in screen pixels, so outlines, handles and guides keep their size at any zoom.
+    /// </summary>
+    void DrawOverlay(DrawingContext context)
+    {
+        var pen = new Pen(Brushes.DodgerBlue, 1);
+        foreach (var picture in selection)
+            context.DrawRectangle(null, pen, ToScreen(picture.Bounds));
+        if (selection.Count == 1)
+            foreach (var c in Corners(ToScreen(selection[0].Bounds)))
+                context.DrawRectangle(Brushes.White, pen, new Rect(c.X - 4, c.Y - 4, 8, 8));
+        var guide = new Pen(Brushes.Magenta, 1);
+        if (guideX is double x)
+            context.DrawLine(guide, new(x * Zoom + pan.X, 0), new(x * Zoom + pan.X, overlay.ActualHeight));
+        if (guideY is double y)
+            context.DrawLine(guide, new(0, y * Zoom + pan.Y), new(overlay.ActualWidth, y * Zoom + pan.Y));
     }
 
     void OnMouseWheel(object sender, MouseWheelEventArgs e)
