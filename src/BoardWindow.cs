@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
@@ -29,6 +31,8 @@ public sealed class BoardWindow : Window
     List<Box> targets = [];
     int corner;
     double? guideX, guideY;
+    TextBox? editor;
+    Picture? editing;
 
     double Zoom => scale.ScaleX;
 
@@ -75,11 +79,14 @@ public sealed class BoardWindow : Window
     void Add(Picture picture)
     {
         picture.CreateView();
-        picture.SetColors(Brushes.Black, Brushes.Blue, Brushes.LightYellow);
+        SetColors(picture);
         pictures.Add(picture);
         canvas.Children.Add(picture.View);
         Sharpen(picture);
     }
+
+    static void SetColors(Picture picture) =>
+        picture.SetColors(Brushes.Black, Brushes.Blue, Brushes.LightYellow);
 
     void Remove(Picture picture)
     {
@@ -159,7 +166,16 @@ public sealed class BoardWindow : Window
 
     void OnKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Delete)
+        if (editor is not null)
+        {
+            // Keys belong to the text being edited; Escape ends the edit.
+            if (e.Key == Key.Escape) EndEdit();
+            return;
+        }
+        if (e.Key == Key.T && Keyboard.Modifiers == ModifierKeys.None)
+            AddText();
+        // Not while a drag is moving the selection it would change.
+        if (e.Key == Key.Delete && drag == Drag.None)
             selection.ToList().ForEach(Remove);
         if (Keyboard.Modifiers != ModifierKeys.Control) return;
         if (e.Key == Key.O)
@@ -191,12 +207,85 @@ public sealed class BoardWindow : Window
         }
     }
 
+    void AddText()
+    {
+        if (!Edition.Pro)
+        {
+            ShowError($"Text boxes need {Edition.Name} pro.");
+            return;
+        }
+        var at = ToBoard(Mouse.GetPosition(surface));
+        // At least the 80 × 40 that TextResize keeps.
+        var picture = new Picture { Text = "", Bounds = new Box(at.X, at.Y, 200, 80) };
+        Add(picture);
+        BeginEdit(picture);
+    }
+
+    void BeginEdit(Picture picture)
+    {
+        var box = new TextBox
+        {
+            Text = picture.Text,
+            AcceptsReturn = true,
+            TextWrapping = TextWrapping.Wrap,
+            FontSize = 16,
+            Width = picture.Bounds.Width,
+            Height = picture.Bounds.Height
+        };
+        Canvas.SetLeft(box, picture.Bounds.X);
+        Canvas.SetTop(box, picture.Bounds.Y);
+        box.Loaded += (_, _) => box.Focus();
+        canvas.Children.Add(box);
+        (editor, editing) = (box, picture);
+    }
+
+    void EndEdit()
+    {
+        if (editor is null || editing is null) return;
+        canvas.Children.Remove(editor);
+        editing.Text = editor.Text;
+        // BoardFile.Write refuses empty text, so an emptied box goes.
+        if (editing.Text.Length == 0)
+            Remove(editing);
+        else
+        {
+            editing.UpdateText();
+            SetColors(editing);
+        }
+        (editor, editing) = (null, null);
+        Focus();
+    }
+
+    // A click on a link lands on the Run inside its Hyperlink, so walk up the text's parents.
+    static Hyperlink? LinkAt(object source)
+    {
+        for (var element = source as FrameworkContentElement; element is not null;
+             element = element.Parent as FrameworkContentElement)
+            if (element is Hyperlink link) return link;
+        return null;
+    }
+
     void OnMouseDown(object sender, MouseButtonEventArgs e)
     {
+        // Clicks inside the text being edited belong to it; any other click ends the edit.
+        if (editor is { IsMouseOver: true }) return;
+        EndEdit();
+        e.Handled = true;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && LinkAt(e.OriginalSource) is { NavigateUri: { } uri })
+        {
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+            return;
+        }
+
         var at = e.GetPosition(surface);
         dragStart = at;
         panStart = new(pan.X, pan.Y);
         var hit = pictures.FindLast(p => ToScreen(p.Bounds).Contains(at));
+        if (e.ClickCount == 2 && hit is { IsText: true })
+        {
+            BeginEdit(hit);
+            return;
+        }
         corner = selection.Count == 1
             ? Array.FindIndex(Corners(ToScreen(selection[0].Bounds)), c => (c - at).Length <= 6)
             : -1;
@@ -228,7 +317,6 @@ public sealed class BoardWindow : Window
         if (drag != Drag.None)
             surface.CaptureMouse();
         overlay.InvalidateVisual();
-        e.Handled = true;
     }
 
     void OnMouseMove(object sender, MouseEventArgs e)

@@ -26,6 +26,22 @@ public sealed class BoardFileTests : IDisposable
     }
 
     [Fact]
+    public void Pro_edition_opens_a_board_with_text_and_an_image()
+    {
+        var items = new List<ImageRecord>
+        {
+            new([], new Box(0, 0, 200, 80), "Notes\r\nsee www.example.org"),
+            new([7, 8], new Box(210, 0, 100, 100)),
+        };
+        BoardFile.Write(Board(), new BoardRecord(1, 0, 0, items));
+
+        var read = BoardFile.Read(Board(), allowText: true);
+
+        Assert.Equal(items.Select(i => (i.Bounds, i.Text)), read.Images.Select(i => (i.Bounds, i.Text)));
+        Assert.Equal(items.Select(i => i.Bytes), read.Images.Select(i => i.Bytes));
+    }
+
+    [Fact]
     public void Boards_that_do_not_fit_the_format_are_refused()
     {
         var image = new ImageRecord([1], new Box(0, 0, 10, 10));
