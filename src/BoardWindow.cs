@@ -72,8 +72,6 @@ public sealed class BoardWindow : Window
         pan.X = x;
         pan.Y = y;
         overlay.InvalidateVisual();
-        foreach (var picture in pictures)
-            Sharpen(picture);
     }
 
     void Add(Picture picture)
@@ -385,5 +383,8 @@ public sealed class BoardWindow : Window
         var board = ToBoard(screen);
         double zoom = Math.Clamp(Zoom * (e.Delta > 0 ? 1.1 : 1 / 1.1), 0.02, 10);
         SetView(zoom, screen.X - board.X * zoom, screen.Y - board.Y * zoom);
+        // Only a zoom changes the size an image needs; panning does not.
+        foreach (var picture in pictures)
+            Sharpen(picture);
     }
 }
