@@ -40,11 +40,10 @@ public static class ResizeSnapping
         var fixedY = top ? original.Bottom : original.Y;
         // Thresholds are in screen pixels, so dividing by zoom converts them to board units: at
         // zoom 2, 48 becomes 24.
-        var horizontalThreshold = 48 / zoom;
-        var minX = 8.0 / zoom;
-        var minY = 8.0 / zoom;
-        var minXDistance = minX;
-        var minYDistance = minY;
+        var range = 48 / zoom;
+        var minXDistance = 8.0 / zoom;
+        var minYDistance = minXDistance;
+        var sharedDistance = minXDistance;
         double? lineX = null;
         double? lineY = null;
         var result = raw;
@@ -53,7 +52,7 @@ public static class ResizeSnapping
         {
             // Only targets vertically overlapping raw, within the margin, offer vertical edges to
             // snap to.
-            if (raw.Bottom >= target.Y - horizontalThreshold && raw.Y <= target.Bottom + horizontalThreshold)
+            if (raw.Bottom >= target.Y - range && raw.Y <= target.Bottom + range)
                 foreach (var candidate in new[] { target.X, target.Right })
                 {
                     var distance = Math.Abs(candidate - dragX);
@@ -63,14 +62,14 @@ public static class ResizeSnapping
                     var height = text ? result.Height : width * original.Height / original.Width;
                     // Pictures share one best distance across both axes, so a later match on
                     // either axis must be strictly closer.
-                    if (distance >= (text ? minXDistance : minY) || width < (text ? 80 : 20) ||
+                    if (distance >= (text ? minXDistance : sharedDistance) || width < (text ? 80 : 20) ||
                         height < (text ? 40 : 20) || width > 100000 || height > 100000)
                         continue;
                     result = new(left ? candidate : fixedX, text ? result.Y : top ? fixedY - height : fixedY, width, height);
                     minXDistance = distance;
                     if (!text)
                     {
-                        minY = distance;
+                        sharedDistance = distance;
                         // A proportional picture can align only one axis, so snapping horizontally
                         // drops any vertical guide.
                         lineY = null;
@@ -81,20 +80,20 @@ public static class ResizeSnapping
 
             // Mirror of the horizontal pass for top and bottom edges of targets horizontally
             // overlapping raw.
-            if (raw.Right >= target.X - horizontalThreshold && raw.X <= target.Right + horizontalThreshold)
+            if (raw.Right >= target.X - range && raw.X <= target.Right + range)
                 foreach (var candidate in new[] { target.Y, target.Bottom })
                 {
                     var distance = Math.Abs(candidate - dragY);
                     var height = (top ? -1 : 1) * (candidate - fixedY);
                     var width = text ? result.Width : height * original.Width / original.Height;
-                    if (distance >= (text ? minYDistance : minY) || width < (text ? 80 : 20) ||
+                    if (distance >= (text ? minYDistance : sharedDistance) || width < (text ? 80 : 20) ||
                         height < (text ? 40 : 20) || width > 100000 || height > 100000)
                         continue;
                     result = new(text ? result.X : left ? fixedX - width : fixedX, top ? candidate : fixedY, width, height);
                     minYDistance = distance;
                     if (!text)
                     {
-                        minY = distance;
+                        sharedDistance = distance;
                         lineX = null;
                     }
 
