@@ -11,7 +11,7 @@ namespace Altenor
 
     public static class BoardFile
     {
-        const int MaxImageBytes = 100 * 1024 * 1024;
+        internal const int MaxImageBytes = 100 * 1024 * 1024;
         const long MaxBoardBytes = 1024L * 1024 * 1024;
 
         /// <summary>

@@ -25,7 +25,7 @@ public sealed class Picture
     public static Picture Load(byte[] bytes, Box? bounds = null)
     {
         // Empty input is rejected together with files over 100 MB.
-        if (bytes.Length is 0 or > 100 * 1024 * 1024)
+        if (bytes.Length is 0 or > BoardFile.MaxImageBytes)
             throw new InvalidDataException("Image files must be smaller than 100 MB.");
         int width, height;
         using (var stream = new MemoryStream(bytes, false))
